@@ -1,0 +1,27 @@
+using Xunit;
+
+namespace CommandSender.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void StartedPluginRegistersAndAKeyPressSendsItsPacket()
+        {
+            // The rig waits for the plugin's registration before it returns.
+            using var rig = new Rig();
+            rig.Appear("obravia.blackout");
+            rig.Run("down k");
+            Assert.Equal("tcp [Q3]", rig.Packet());
+        }
+
+        [Fact]
+        public void KeyWithoutPortLogsInsteadOfSending()
+        {
+            using var rig = new Rig();
+            rig.Appear("obravia.blackout", new { port0 = (int?)null });
+            rig.Run("down k");
+            Assert.EndsWith(" - No IP address or port configured for this button.", rig.LoggedError());
+            rig.NoPacket();
+        }
+    }
+}
