@@ -61,6 +61,7 @@ namespace CommandSender.Tests
             rig.Appear("obravia.blackout", new { port0 = (int?)null, errorLog = new[] { "old" } });
             rig.Run("down k", "piappear k");
             string logged = rig.LoggedError();
+            Assert.EndsWith(" - No IP address or port configured for this button.", logged);
             Assert.Equal(new[] { logged, "old" }, rig.Sent("sendToPropertyInspector", p => p["errorLog"] != null)["errorLog"].Values<string>());
 
             rig.Run("send k {\"clearErrorLog\":\"clearErrorLog\"}");

@@ -13,15 +13,5 @@ namespace CommandSender.Tests
             rig.Run("down k");
             Assert.Equal("tcp [Q3]", rig.Packet());
         }
-
-        [Fact]
-        public void KeyWithoutPortLogsInsteadOfSending()
-        {
-            using var rig = new Rig();
-            rig.Appear("obravia.blackout", new { port0 = (int?)null });
-            rig.Run("down k");
-            Assert.EndsWith(" - No IP address or port configured for this button.", rig.LoggedError());
-            rig.NoPacket();
-        }
     }
 }
