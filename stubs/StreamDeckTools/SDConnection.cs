@@ -50,22 +50,20 @@ namespace BarRaider.SdTools
             });
         }
 
-        /// <summary>Raises the event of this key that the application sent; false when it has none.</summary>
-        internal bool Raise(string eventName, JObject message)
+        /// <summary>Raises the event of this key that the application sent, if it is one of them.</summary>
+        internal void Raise(string eventName, JObject message)
         {
             switch (eventName)
             {
                 case "sendToPlugin":
                     OnSendToPlugin?.Invoke(this, new SDEventReceivedEventArgs<SendToPlugin>(message.ToObject<SendToPlugin>()));
-                    return true;
+                    break;
                 case "propertyInspectorDidAppear":
                     OnPropertyInspectorDidAppear?.Invoke(this, new SDEventReceivedEventArgs<PropertyInspectorDidAppear>(new PropertyInspectorDidAppear()));
-                    return true;
+                    break;
                 case "titleParametersDidChange":
                     OnTitleParametersDidChange?.Invoke(this, new SDEventReceivedEventArgs<TitleParametersDidChange>(message.ToObject<TitleParametersDidChange>()));
-                    return true;
-                default:
-                    return false;
+                    break;
             }
         }
     }
