@@ -270,7 +270,7 @@ namespace StreamDeckHost
             {
                 case "setSettings":
                     key.Settings = (JObject)message["payload"];
-                    await ToPanelAsync(context, new JObject { ["event"] = "didReceiveSettings", ["action"] = key.Action, ["context"] = context, ["payload"] = new JObject { ["settings"] = key.Settings } });
+                    await SettingsToPanelAsync(context, key);
                     break;
                 case "setState":
                     key.State = (int)message["payload"]["state"];
@@ -279,6 +279,11 @@ namespace StreamDeckHost
                     await ToPanelAsync(context, message);
                     break;
             }
+        }
+
+        private Task SettingsToPanelAsync(string context, Key key)
+        {
+            return ToPanelAsync(context, new JObject { ["event"] = "didReceiveSettings", ["action"] = key.Action, ["context"] = context, ["payload"] = new JObject { ["settings"] = key.Settings } });
         }
 
         private async Task ToPanelAsync(string context, JObject message)
@@ -300,7 +305,7 @@ namespace StreamDeckHost
                     await SendToPluginAsync(context, (JObject)message["payload"]);
                     break;
                 case "getSettings":
-                    await ToPanelAsync(context, new JObject { ["event"] = "didReceiveSettings", ["context"] = context, ["payload"] = new JObject { ["settings"] = keys[context].Settings } });
+                    await SettingsToPanelAsync(context, keys[context]);
                     break;
             }
         }
