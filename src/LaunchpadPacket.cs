@@ -50,7 +50,7 @@ namespace CommandSender
             string built = Build(cmd, parameters);
             // Drops the closing bracket and appends "*]": "[B2]" becomes "[B2*]", and "[X]"
             // becomes "[X*]".
-            return built[..^1] + "*" + ETX;
+            return built[..^1] + DLM + ETX;
         }
 
         /// <summary>The Launchpad protocol's own true/false representation.</summary>

@@ -237,9 +237,9 @@ namespace CommandSender
         {
             // Any one of these characters blocks the whole packet. For example, the value "a*b"
             // sends nothing.
-            if (text.IndexOf('*') >= 0 || text.IndexOf('[') >= 0 || text.IndexOf(']') >= 0)
+            if (text.IndexOf(LaunchpadPacket.DLM) >= 0 || text.IndexOf(LaunchpadPacket.STX) >= 0 || text.IndexOf(LaunchpadPacket.ETX) >= 0)
             {
-                LogError($"The variable {fieldName} cannot contain {'*'}, {'['} or {']'} - the protocol has no way to escape them.");
+                LogError($"The variable {fieldName} cannot contain {LaunchpadPacket.DLM}, {LaunchpadPacket.STX} or {LaunchpadPacket.ETX} - the protocol has no way to escape them.");
                 return false;
             }
             return true;

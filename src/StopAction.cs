@@ -34,7 +34,7 @@ namespace CommandSender
         // Falls back to _ALL_ when the surface name is left blank or "all surfaces" is ticked.
         private string SurfaceName =>
             (settings.AllSurfaces || string.IsNullOrWhiteSpace(settings.SurfaceName))
-                ? "_ALL_"
+                ? LaunchpadPacket.ALL_SURFACES
                 : settings.SurfaceName.Trim();
 
         protected override string BuildPacket()
