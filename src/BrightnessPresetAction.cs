@@ -48,7 +48,7 @@ namespace CommandSender
         {
             // Mode value drives the state once cycling is switched off.
             if (!settings.CycleModes)
-                settings.CurrentState = int.TryParse(settings.Mode, out int mode) && mode >= 1 && mode <= 3
+                settings.CurrentState = int.TryParse(settings.Mode, out int mode) && mode >= 1 && mode <= StateCount
                     ? mode - 1
                     : 0;
         }

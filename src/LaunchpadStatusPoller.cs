@@ -156,8 +156,7 @@ namespace CommandSender
                 return "";
             }
 
-            string host = ipAddress.Split(';')[0].Trim();
-            string key = $"{host}::{port}";
+            string key = DeviceKey(ipAddress, port);
 
             lock (lockObject)
             {
