@@ -33,7 +33,7 @@ namespace CommandSender.Tests
         {
             Port = FreePort();
             device = new Device(Port, Port, replies ?? new Dictionary<string, string>(), packet => Add(packets, packet));
-            host = new Host(PluginFolder, 0, line =>
+            host = new Host(PluginFolder, FreePort(), line =>
             {
                 if (!line.StartsWith("#"))
                 {
@@ -80,7 +80,7 @@ namespace CommandSender.Tests
             var json = new JObject { ["ipAddress0"] = "127.0.0.1", ["port0"] = Port };
             if (settings != null)
             {
-                json.Merge(settings as string != null ? JObject.Parse((string)settings) : JObject.FromObject(settings),
+                json.Merge(settings is string text ? JObject.Parse(text) : JObject.FromObject(settings),
                     new JsonMergeSettings { MergeNullValueHandling = MergeNullValueHandling.Merge });
             }
             return json.ToString(Formatting.None);

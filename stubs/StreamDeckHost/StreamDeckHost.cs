@@ -11,7 +11,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -48,13 +47,6 @@ namespace StreamDeckHost
             this.folder = folder;
             this.print = print;
             manifest = JObject.Parse(File.ReadAllText(Path.Combine(folder, "manifest.json")));
-            if (port == 0)
-            {
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                port = ((IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-            }
             Port = port;
         }
 
